@@ -771,8 +771,8 @@ namespace PritaNor
 
         public void SetN6VideoEnabled(ushort enabled)
         {
-            if (!ControlFamily(AdapterFamily.N5N6, (ushort)DeviceOperation.SetOutput)) return;
-            Execute((ushort)DeviceOperation.SetOutput,JsonValue.Object().Set("output_id",JsonValue.From(1)).Set("type",JsonValue.From("video")).Set("enable",JsonValue.From(enabled!=0)).ToString());
+            if (!ControlFamily(AdapterFamily.N5N6, (ushort)DeviceOperation.SetOutputInterface)) return;
+            Execute((ushort)DeviceOperation.SetOutputInterface,JsonValue.Object().Set("output_id",JsonValue.From(1)).Set("type",JsonValue.From("video")).Set("enable",JsonValue.From(enabled!=0)).ToString());
         }
 
         public void SetExactOutputGain(string value)
