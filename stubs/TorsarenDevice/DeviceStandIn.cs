@@ -190,10 +190,80 @@ public sealed class DeviceStandIn : IDisposable
             case "SetOutputAudio":
                 if (a["id"] != null) return Merge(Row(List("outputs"), "id", a["id"]), a, "id");
                 return _sections["outputAudio"] is JsonArray ports ? Merge(ports[0]!.AsObject(), a) : Merge(Section("outputAudio"), a);
-            case "SetHbIdentity": return Merge(Section("hb"), a);
-            case "SetHxIdentity": return Merge(Section("hx"), a);
+            case "SetHbIdentity": case "SetHxIdentity": return Merge(Section(op[3..5].ToLowerInvariant()), a);
+            case "SetHbEncoder": case "SetHxEncoder": return Merge(Section(op[3..5].ToLowerInvariant() + "Encoder"), a);
+            case "SetNetEncoder": return Merge(Section("net"), a);
+            case "SetStreamEnabled": Row(List("streams"), "id", a["stream_id"])["enable"] = a["stream_enable"]?.DeepClone(); return List("streams");
+            case "SetAudioEncoder": return Merge(Row(List("audioEncoders"), "id", a["audio_id"]), a, "audio_id");
+            case "SetEncodingMode": Section("encodingMode")["encode_mode"] = (string?)a["mode"]; return Section("encodingMode");
+            case "SetDeviceName": Section("hostname")["hostname"] = (string?)a["name"]; return Section("hostname");
+            case "SelectVideoInput": Section("capture")["video_source"] = (string?)a["source"]; return Section("capture");
+            case "SetAudioInput": return Merge(Section("inputAudio"), a);
+            case "SetOutputResolution": Row(List("outputs"), "id", a["id"])["resolution"] = (string?)a["resolution"]; return List("outputs");
+            case "HdmiAudioGain": Section("decoder")["window"]!["gain"] = a["gain"]?.DeepClone(); return Section("decoder");
+            case "SetFourKOutput": Section("fourK")["interface"] = (string?)a["interface"]; return Section("fourK");
+            case "SetOutput": return Merge(Row(List("outputs"), "id", a["id"]), a, "id");
+            case "RecallPreset":
+                var preset = Row(List("presetList"), "id", a["id"]);
+                if (a["expected_stream_id"] != null && (string?)a["expected_stream_id"] != (string?)preset["source_id"]) throw new RefusedException("The preset's source has changed.");
+                foreach (var row in List("presetList")) row!["current"] = row == preset;
+                return preset;
+        }
+        // The multiview canvases are addressed by output and position, the recorder channels by position.
+        if (a["output_id"] != null) return Canvas(op, a);
+        if (_sections["mvPreviews"] is JsonArray previews) return Previews(op, a, previews);
+        return _sections["channels"] is JsonArray ? Recorder(op, a) : null;
+    }
+
+    JsonNode? Canvas(string op, JsonObject a)
+    {
+        var canvas = Section("canvases")[(string?)a["output_id"] ?? ""] as JsonObject ?? throw new RefusedException("Unknown output.");
+        var window = Row(canvas["position"]!.AsArray(), "id", a["pos_id"]);
+        switch (op)
+        {
+            case "LoadCanvas": return canvas;
+            case "SetLayout": canvas["layout_id"] = a["layout_id"]?.DeepClone(); return canvas;
+            case "ClearWindow": return Merge(window, new JsonObject { ["enable"] = false, ["stream_id"] = "", ["stream_name"] = "", ["resolution"] = "", ["status"] = 0 });
+            case "SelectSource":
+                var source = Row(List("mvSources"), "id", a["stream_id"]);
+                return Merge(window, new JsonObject { ["enable"] = true, ["stream_id"] = source["id"]?.DeepClone(), ["stream_name"] = source["name"]?.DeepClone(), ["resolution"] = source["resolution"]?.DeepClone(), ["status"] = 2 });
+            case "RecallPreview":
+                var preview = Row(List("mvPreviews"), "id", a["preview_id"]);
+                return Merge(window, new JsonObject { ["enable"] = true, ["stream_id"] = preview["stream_id"]?.DeepClone(), ["stream_name"] = preview["stream_name"]?.DeepClone(), ["resolution"] = preview["resolution"]?.DeepClone(), ["status"] = 2 });
         }
         return null;
+    }
+
+    JsonNode? Previews(string op, JsonObject a, JsonArray previews)
+    {
+        if (op == "RemovePreview") { previews.Remove(Row(previews, "id", a["preview_id"])); return previews; }
+        if (op != "AddPreviewSource") return null;
+        var source = Row(List("mvSources"), "id", a["stream_id"]);
+        int id = previews.Select(p => (int?)p!["id"] ?? 0).DefaultIfEmpty(0).Max() + 1;
+        previews.Add(new JsonObject { ["id"] = id, ["stream_id"] = source["id"]?.DeepClone(), ["stream_name"] = source["name"]?.DeepClone(), ["resolution"] = source["resolution"]?.DeepClone(), ["status"] = 2 });
+        return previews;
+    }
+
+    JsonNode? Recorder(string op, JsonObject a)
+    {
+        var channels = List("channels");
+        var status = Section("recordStatus");
+        if (op == "SetLayout") { status["mode"] = a["count"]?.DeepClone(); return status; }
+        if (op == "StartAll" || op == "StopAll") foreach (var row in channels) row!["isRecording"] = op == "StartAll" ? 1 : 0;
+        else
+        {
+            var channel = Row(channels, "position", a["position"]);
+            switch (op)
+            {
+                case "StartRecordChannel": case "StopRecordChannel": channel["isRecording"] = op.StartsWith("Start") ? 1 : 0; break;
+                case "RenameRecordChannel": channel["name"] = (string?)a["name"]; break;
+                case "ClearWindow": channel["stream_id"] = ""; channel["ip"] = ""; break;
+                case "SelectSource": channel["stream_id"] = (string?)a["name"]; channel["ip"] = (string?)a["ip"]; break;
+                default: return null;
+            }
+        }
+        status["recording"] = channels.Any(c => (int?)c!["isRecording"] == 1) ? 1 : 0;
+        return channels;
     }
 
     public void Dispose() => _listener.Close();
