@@ -6,6 +6,8 @@ namespace Torsaren.Crestron.Core {
 public sealed class DeviceSession : IDisposable {
  sealed class Entry { public DeviceOperation Op; public QueuePriority Priority; public string Token; public long Order; public Func<Task<AdapterResult>> Work; public Action<DeviceOperation,AdapterResult> Done; }
  static readonly DeviceOperation[] CoreReads={DeviceOperation.Info,DeviceOperation.GetHostname,DeviceOperation.GetWorkMode};
+ /// <summary>One read per section of the read table, less Discover (it starts a scan) and the core reads.</summary>
+ static readonly DeviceOperation[] SectionReads=QsysOperations.Sections.GroupBy(x=>x.Value).Select(g=>g.First().Key).Where(op=>op!=DeviceOperation.Discover&&Array.IndexOf(CoreReads,op)<0).ToArray();
  readonly ITransport _transport; readonly IClock _clock; readonly object _sync=new object(); readonly List<Entry> _queue=new List<Entry>();
  readonly AuthContext _auth=new AuthContext(); SessionConfiguration _config; CanonicalState _state=new CanonicalState();
  bool _running,_wanted,_realtime,_disposed; int _generation,_connectGeneration=-1; long _order; DateTime? _lastRealtime; Timer _timer;
@@ -59,6 +61,8 @@ public sealed class DeviceSession : IDisposable {
  public void RefreshCore(){ Refresh("__core",QueuePriority.Normal,RefreshCoreAsync); }
  public void RefreshQsys(){ Refresh("__qsys",QueuePriority.Normal,RefreshQsysAsync); }
  void Refresh(string token,QueuePriority priority,Func<Task> work){ if(_state.Connection==ConnectionPhase.Online) Enqueue(new Entry{Op=DeviceOperation.ReadQsys,Priority=priority,Token=token,Work=async()=>{await work();return AdapterResult.Ok(null);}}); }
+ /// <summary>Low-priority reads under internal tokens, so they never pile up.</summary>
+ void RefreshInBackground(){ Refresh("__core",QueuePriority.Low,RefreshCoreAsync); Refresh("__qsys",QueuePriority.Low,RefreshQsysAsync); }
  async Task RefreshCoreAsync(){ foreach(var op in CoreReads) await Run(op,null); }
  /// <summary>
  /// N5N6 reads each section of the read table that its work mode allows (not Discover, which
@@ -66,8 +70,7 @@ public sealed class DeviceSession : IDisposable {
  /// </summary>
  async Task RefreshQsysAsync(){
   if(_state.Adapter==AdapterFamily.N5N6)
-   foreach(var read in QsysOperations.Sections.GroupBy(x=>x.Value).Select(g=>g.First().Key))
-    if(read!=DeviceOperation.Discover&&Array.IndexOf(CoreReads,read)<0) await Run(read,null);
+   foreach(var read in SectionReads) await Run(read,null);
   await Run(DeviceOperation.ReadQsys,null);
  }
  public void SetPollingInterval(int seconds){
@@ -76,7 +79,7 @@ public sealed class DeviceSession : IDisposable {
  void Poll(){
   if(!_wanted) return;
   if(_state.Connection==ConnectionPhase.Offline) Connect();
-  else { Refresh("__core",QueuePriority.Low,RefreshCoreAsync); Refresh("__qsys",QueuePriority.Low,RefreshQsysAsync); }
+  else RefreshInBackground();
  }
 
  public void Execute(DeviceOperation op,JsonValue args,QueuePriority priority,string serialToken,Action<DeviceOperation,AdapterResult> callback){
@@ -85,8 +88,7 @@ public sealed class DeviceSession : IDisposable {
   var a=args??JsonValue.Object();
   Enqueue(new Entry{Op=op,Priority=priority,Token=serialToken,Done=callback,Work=async()=>{
    var result=await Run(op,a);
-   // A write is followed by low-priority reads under internal tokens, so they never pile up.
-   if(result.Success&&!QsysOperations.IsRead(op)){ Refresh("__core",QueuePriority.Low,RefreshCoreAsync); Refresh("__qsys",QueuePriority.Low,RefreshQsysAsync); }
+   if(result.Success&&!QsysOperations.IsRead(op)) RefreshInBackground();
    return result; }});
  }
  void Enqueue(Entry entry){
