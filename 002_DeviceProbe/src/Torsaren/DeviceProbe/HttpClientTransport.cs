@@ -38,11 +38,11 @@ internal sealed class HttpClientTransport : ITransport, IDisposable
     private async Task SendAsync(ApiRequest request, TransportCallback callback)
     {
         var result = new TransportResponse();
+        CancellationToken token = default;
         try
         {
             HttpClient httpClient;
             Uri root;
-            CancellationToken token;
             lock (sync)
             {
                 httpClient = client ?? throw new InvalidOperationException("Transport is not configured.");
@@ -66,7 +66,7 @@ internal sealed class HttpClientTransport : ITransport, IDisposable
         }
         catch (TaskCanceledException ex)
         {
-            result.TimedOut = true;
+            result.TimedOut = !token.IsCancellationRequested;
             result.ErrorMessage = SafeMessage(ex.Message);
         }
         catch (HttpRequestException ex)
