@@ -87,7 +87,7 @@ while (true)
                     if (command == "disconnect") { session.Disconnect(); await Json(context, "{\"status\":\"PASS\"}"); return; }
                     if (command == "refresh") { session.RefreshCore(); session.RefreshQsys(); await Json(context, "{\"status\":\"QUEUED\"}"); return; }
                     int operationId = doc.Get("operation").AsInt(-1);
-                    if (!Enum.IsDefined(typeof(DeviceOperation), operationId) || operationId == 0) { w.StatusCode = 400; return; }
+                    if (!Enum.IsDefined(typeof(DeviceOperation), operationId) || operationId == (int)DeviceOperation.Login) { w.StatusCode = 400; return; }
                     var completion = new TaskCompletionSource<AdapterResult>(TaskCreationOptions.RunContinuationsAsynchronously);
                     var arguments = doc.Get("arguments");
                     if (arguments.Kind != JsonKind.Object) arguments = JsonValue.Object();
@@ -106,7 +106,7 @@ while (true)
                         status = result.Success ? "PASS" : "FAIL",
                         operation = operationId,
                         verified = hasVerification,
-                        acceptedOnly = result.Success && (operationId == 31 || operationId == 47),
+                        acceptedOnly = result.Success && (operationId == (int)DeviceOperation.SetPtz || operationId == (int)DeviceOperation.Reboot),
                         error = (int)result.Error,
                         message = result.Message,
                         data = JsonSerializer.Deserialize<object>(JsonRedactor.Redact(result.Data ?? JsonValue.Null()).ToString())

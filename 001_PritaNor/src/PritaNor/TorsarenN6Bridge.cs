@@ -97,7 +97,7 @@ namespace PritaNor
             // runtime reset it back into an ordinary disconnected state.
             if (_configurationFailed) return;
             try { _bridge.Connect(); }
-            catch (Exception) { TorsarenConnectionCallback cb = ConnectionCallback; if (cb != null) cb(0,0,"Auto",(ushort)CanonicalError.InvalidParameter,"Configure the device connection before connecting."); }
+            catch (Exception) { TorsarenConnectionCallback cb = ConnectionCallback; if (cb != null) cb((ushort)ConnectionPhase.Offline,0,"Auto",(ushort)CanonicalError.InvalidParameter,"Configure the device connection before connecting."); }
         }
         public void Disconnect() { _bridge.Disconnect(); }
         public void Refresh() { _bridge.Refresh(); }
@@ -244,13 +244,13 @@ namespace PritaNor
         public TorsarenDockPresetStatusCallback DockPresetStatusCallback { get; set; }
         public void SelectDockOutput(ushort slot)
         {
-            if (slot < 1 || slot > 3) { ReportOperationFailure((ushort)22, CanonicalError.InvalidParameter, "Output selection must be 1=USB, 2=HDMI or 3=DP."); return; }
+            if (slot < 1 || slot > 3) { ReportOperationFailure((ushort)DeviceOperation.SetOutputInterface, CanonicalError.InvalidParameter, "Output selection must be 1=USB, 2=HDMI or 3=DP."); return; }
             _dockOutput = new[] { "USB", "HDMI", "DP" }[slot - 1];
             if (_bridge.Session != null) PublishDock(_bridge.Session.State);
         }
         public void ApplyDockOutput(string resolution, ushort audio, string color)
         {
-            if (!DockReady(22)) return;
+            if (!DockReady((ushort)DeviceOperation.SetOutputInterface)) return;
             JsonValue args = JsonValue.Object().Set("id", JsonValue.From(_dockOutput)).Set("audio_enable", JsonValue.From(audio != 0));
             // USB takes only id and audio. Resolution and colour sampling are sent only for HDMI
             // and DP, and colour only when given.
@@ -418,23 +418,23 @@ namespace PritaNor
         { if(_bridge.Session==null)return 0; int current=0; foreach(JsonValue g in _bridge.Session.State.Qsys.Get("sources").ArrayValue) foreach(JsonValue s in g.Get("streams").ArrayValue) if(s.Get("type").AsString("")=="ndi"||s.Get("type").AsString("")=="blank")current++; return (ushort)Math.Min(65535,current); }
         public ushort N6Verified(ushort operation)
         { return N6Operations.Verification((DeviceOperation)operation).HasValue ? (ushort)1 : (ushort)0; }
-        public void N6Encoding(ushort select) { Execute(51,JsonValue.Object().Set("select",JsonValue.From((int)select)).ToString()); }
-        public void N6Name(string name) { Execute(70,JsonValue.Object().Set("hostname",JsonValue.From(name)).ToString()); }
-        public void N6Video(string source) { Execute(69,JsonValue.Object().Set("video_source",JsonValue.From(source)).ToString()); }
+        public void N6Encoding(ushort select) { Execute((ushort)DeviceOperation.SetHbType,JsonValue.Object().Set("select",JsonValue.From((int)select)).ToString()); }
+        public void N6Name(string name) { Execute((ushort)DeviceOperation.SetHostname,JsonValue.Object().Set("hostname",JsonValue.From(name)).ToString()); }
+        public void N6Video(string source) { Execute((ushort)DeviceOperation.SetVideoInput,JsonValue.Object().Set("video_source",JsonValue.From(source)).ToString()); }
         /// <summary>
         /// Gain is an offset: 0 sends -40 and 60 sends 20. The same mapping is used wherever gain -
         /// 40 appears.
         /// </summary>
-        public void N6InputAudio(string source,ushort gain) { Execute(66,JsonValue.Object().Set("signal",JsonValue.From(source)).Set("volume",JsonValue.From(gain-40)).ToString()); }
-        public void N6Source(string id) { Execute(10,JsonValue.Object().Set("stream_id",JsonValue.From(id)).ToString()); }
-        public void N6SavePreview(ushort id,string stream) { Execute(18,JsonValue.Object().Set("id",JsonValue.From((int)id)).Set("stream_id",JsonValue.From(stream)).ToString()); }
-        public void N6DeletePreview(ushort id) { Execute(20,JsonValue.Object().Set("id",JsonValue.From((int)id)).ToString()); }
-        public void N6Resolution(string id) { Execute(72,JsonValue.Object().Set("res_id",JsonValue.From(id)).ToString()); }
-        public void N6VideoEnable(ushort enabled) { Execute(22,JsonValue.Object().Set("enable",JsonValue.From(enabled!=0)).ToString()); }
-        public void N6Audio(string port,ushort gain,ushort mute,ushort enabled) { Execute(74,JsonValue.Object().Set("interface",JsonValue.From(port)).Set("volume",JsonValue.From(gain-40)).Set("mute",JsonValue.From(mute!=0)).Set("enable",JsonValue.From(enabled!=0)).ToString()); }
-        public void N6Ptz(string action,ushort speed,ushort id) { Execute(31,JsonValue.Object().Set("Action",JsonValue.From(action)).Set("speed",JsonValue.From((int)speed)).Set("id",JsonValue.From((int)id)).ToString()); }
-        public void N6Tally(ushort pgm,ushort pvw) { Execute(39,JsonValue.Object().Set("pgm",JsonValue.From(pgm!=0?1:0)).Set("pvw",JsonValue.From(pvw!=0?1:0)).ToString()); }
-        public void N6Reboot(ushort confirm) { Execute(47,JsonValue.Object().Set("confirmed",JsonValue.From(confirm!=0)).ToString()); }
+        public void N6InputAudio(string source,ushort gain) { Execute((ushort)DeviceOperation.SetAudioInputs,JsonValue.Object().Set("signal",JsonValue.From(source)).Set("volume",JsonValue.From(gain-40)).ToString()); }
+        public void N6Source(string id) { Execute((ushort)DeviceOperation.SetOutput,JsonValue.Object().Set("stream_id",JsonValue.From(id)).ToString()); }
+        public void N6SavePreview(ushort id,string stream) { Execute((ushort)DeviceOperation.AddPreview,JsonValue.Object().Set("id",JsonValue.From((int)id)).Set("stream_id",JsonValue.From(stream)).ToString()); }
+        public void N6DeletePreview(ushort id) { Execute((ushort)DeviceOperation.RemovePreview,JsonValue.Object().Set("id",JsonValue.From((int)id)).ToString()); }
+        public void N6Resolution(string id) { Execute((ushort)DeviceOperation.SetOutputResolution,JsonValue.Object().Set("res_id",JsonValue.From(id)).ToString()); }
+        public void N6VideoEnable(ushort enabled) { Execute((ushort)DeviceOperation.SetOutputInterface,JsonValue.Object().Set("enable",JsonValue.From(enabled!=0)).ToString()); }
+        public void N6Audio(string port,ushort gain,ushort mute,ushort enabled) { Execute((ushort)DeviceOperation.SetAudioOut,JsonValue.Object().Set("interface",JsonValue.From(port)).Set("volume",JsonValue.From(gain-40)).Set("mute",JsonValue.From(mute!=0)).Set("enable",JsonValue.From(enabled!=0)).ToString()); }
+        public void N6Ptz(string action,ushort speed,ushort id) { Execute((ushort)DeviceOperation.SetPtz,JsonValue.Object().Set("Action",JsonValue.From(action)).Set("speed",JsonValue.From((int)speed)).Set("id",JsonValue.From((int)id)).ToString()); }
+        public void N6Tally(ushort pgm,ushort pvw) { Execute((ushort)DeviceOperation.SetTally,JsonValue.Object().Set("pgm",JsonValue.From(pgm!=0?1:0)).Set("pvw",JsonValue.From(pvw!=0?1:0)).ToString()); }
+        public void N6Reboot(ushort confirm) { Execute((ushort)DeviceOperation.Reboot,JsonValue.Object().Set("confirmed",JsonValue.From(confirm!=0)).ToString()); }
 
         // -------------------------------------------------------------- presets
         public TorsarenPresetPageCallback PresetPageCallback { get; set; }
