@@ -105,7 +105,7 @@ namespace PritaNor
         public ushort Supports(string capability)
         {
             // With no session, every capability reads as 0.
-            return _bridge.Session != null && _bridge.Session.State.Capabilities.Supports(capability) ? (ushort)1 : (ushort)0;
+            return Flag(_bridge.Session != null && _bridge.Session.State.Capabilities.Supports(capability));
         }
         public ushort PresetCount()
         {
@@ -175,7 +175,7 @@ namespace PritaNor
                 if (op == DeviceOperation.RecallPreset)
                     CompletePresetRequest(presetSequence);
                 TorsarenOperationCallback callback = OperationCallback;
-                if (callback != null) callback((ushort)completed, (ushort)(result.Success ? 1 : 0), (ushort)result.Error, Safe(result.Message));
+                if (callback != null) callback((ushort)completed, Flag(result.Success), (ushort)result.Error, Safe(result.Message));
                 TorsarenDataCallback data = DataCallback;
                 // Data is reported only on success, redacted and capped by SafeLong. It is sent
                 // after the operation callback.
@@ -352,13 +352,13 @@ namespace PritaNor
                 // Changing the target also loads that canvas when the session is Online.
                 if (_bridge.Session.State.Connection == ConnectionPhase.Online) Execute((ushort)DeviceOperation.LoadCanvas, Target().ToString()); }
         }
-        JsonValue Target() { return JsonValue.Object().Set("output_id", JsonValue.From(_canvasOutput)).Set("pos_id", JsonValue.From((int)_canvasPosition)); }
+        JsonValue Target() { return JsonValue.Object().Set("output_id", JsonValue.From(_canvasOutput)).Set("pos_id", JsonValue.From(_canvasPosition)); }
         public void TakeSource(string streamId) { Execute((ushort)DeviceOperation.SelectSource, Target().Set("stream_id", JsonValue.From(streamId)).ToString()); }
-        public void TakePreview(ushort previewId) { Execute((ushort)DeviceOperation.RecallPreview, Target().Set("preview_id", JsonValue.From((int)previewId)).ToString()); }
-        public void ApplyLayout(ushort layoutId) { Execute((ushort)DeviceOperation.SetLayout, Target().Set("layout_id", JsonValue.From((int)layoutId)).ToString()); }
+        public void TakePreview(ushort previewId) { Execute((ushort)DeviceOperation.RecallPreview, Target().Set("preview_id", JsonValue.From(previewId)).ToString()); }
+        public void ApplyLayout(ushort layoutId) { Execute((ushort)DeviceOperation.SetLayout, Target().Set("layout_id", JsonValue.From(layoutId)).ToString()); }
         public void ClearCanvasWindow() { Execute((ushort)DeviceOperation.ClearWindow, Target().ToString()); }
         public void AddSourceToPreview(string streamId) { Execute((ushort)DeviceOperation.AddPreviewSource, JsonValue.Object().Set("stream_id", JsonValue.From(streamId)).ToString()); }
-        public void RemovePreviewEntry(ushort previewId) { Execute((ushort)DeviceOperation.RemovePreview, JsonValue.Object().Set("preview_id", JsonValue.From((int)previewId)).ToString()); }
+        public void RemovePreviewEntry(ushort previewId) { Execute((ushort)DeviceOperation.RemovePreview, JsonValue.Object().Set("preview_id", JsonValue.From(previewId)).ToString()); }
         public void SelectMultiviewRow(ushort kind, ushort slot)
         {
             // The operation is chosen before validation, so failures report the operation of the
@@ -415,10 +415,10 @@ namespace PritaNor
         { if(_bridge.Session==null||index==0)return ""; int current=0; foreach(JsonValue g in _bridge.Session.State.Qsys.Get("sources").ArrayValue) foreach(JsonValue s in g.Get("streams").ArrayValue)
         { if(s.Get("type").AsString("")=="ndi"||s.Get("type").AsString("")=="blank"){current++;if(current==index)return Safe(s.Get(field).AsString(""));} } return ""; }
         public ushort N6SourceCount()
-        { if(_bridge.Session==null)return 0; int current=0; foreach(JsonValue g in _bridge.Session.State.Qsys.Get("sources").ArrayValue) foreach(JsonValue s in g.Get("streams").ArrayValue) if(s.Get("type").AsString("")=="ndi"||s.Get("type").AsString("")=="blank")current++; return (ushort)Math.Min(65535,current); }
+        { if(_bridge.Session==null)return 0; int current=0; foreach(JsonValue g in _bridge.Session.State.Qsys.Get("sources").ArrayValue) foreach(JsonValue s in g.Get("streams").ArrayValue) if(s.Get("type").AsString("")=="ndi"||s.Get("type").AsString("")=="blank")current++; return (ushort)Math.Min(ushort.MaxValue,current); }
         public ushort N6Verified(ushort operation)
-        { return N6Operations.Verification((DeviceOperation)operation).HasValue ? (ushort)1 : (ushort)0; }
-        public void N6Encoding(ushort select) { Execute((ushort)DeviceOperation.SetHbType,JsonValue.Object().Set("select",JsonValue.From((int)select)).ToString()); }
+        { return Flag(N6Operations.Verification((DeviceOperation)operation).HasValue); }
+        public void N6Encoding(ushort select) { Execute((ushort)DeviceOperation.SetHbType,JsonValue.Object().Set("select",JsonValue.From(select)).ToString()); }
         public void N6Name(string name) { Execute((ushort)DeviceOperation.SetHostname,JsonValue.Object().Set("hostname",JsonValue.From(name)).ToString()); }
         public void N6Video(string source) { Execute((ushort)DeviceOperation.SetVideoInput,JsonValue.Object().Set("video_source",JsonValue.From(source)).ToString()); }
         /// <summary>
@@ -427,12 +427,12 @@ namespace PritaNor
         /// </summary>
         public void N6InputAudio(string source,ushort gain) { Execute((ushort)DeviceOperation.SetAudioInputs,JsonValue.Object().Set("signal",JsonValue.From(source)).Set("volume",JsonValue.From(gain-40)).ToString()); }
         public void N6Source(string id) { Execute((ushort)DeviceOperation.SetOutput,JsonValue.Object().Set("stream_id",JsonValue.From(id)).ToString()); }
-        public void N6SavePreview(ushort id,string stream) { Execute((ushort)DeviceOperation.AddPreview,JsonValue.Object().Set("id",JsonValue.From((int)id)).Set("stream_id",JsonValue.From(stream)).ToString()); }
-        public void N6DeletePreview(ushort id) { Execute((ushort)DeviceOperation.RemovePreview,JsonValue.Object().Set("id",JsonValue.From((int)id)).ToString()); }
+        public void N6SavePreview(ushort id,string stream) { Execute((ushort)DeviceOperation.AddPreview,JsonValue.Object().Set("id",JsonValue.From(id)).Set("stream_id",JsonValue.From(stream)).ToString()); }
+        public void N6DeletePreview(ushort id) { Execute((ushort)DeviceOperation.RemovePreview,JsonValue.Object().Set("id",JsonValue.From(id)).ToString()); }
         public void N6Resolution(string id) { Execute((ushort)DeviceOperation.SetOutputResolution,JsonValue.Object().Set("res_id",JsonValue.From(id)).ToString()); }
         public void N6VideoEnable(ushort enabled) { Execute((ushort)DeviceOperation.SetOutputInterface,JsonValue.Object().Set("enable",JsonValue.From(enabled!=0)).ToString()); }
         public void N6Audio(string port,ushort gain,ushort mute,ushort enabled) { Execute((ushort)DeviceOperation.SetAudioOut,JsonValue.Object().Set("interface",JsonValue.From(port)).Set("volume",JsonValue.From(gain-40)).Set("mute",JsonValue.From(mute!=0)).Set("enable",JsonValue.From(enabled!=0)).ToString()); }
-        public void N6Ptz(string action,ushort speed,ushort id) { Execute((ushort)DeviceOperation.SetPtz,JsonValue.Object().Set("Action",JsonValue.From(action)).Set("speed",JsonValue.From((int)speed)).Set("id",JsonValue.From((int)id)).ToString()); }
+        public void N6Ptz(string action,ushort speed,ushort id) { Execute((ushort)DeviceOperation.SetPtz,JsonValue.Object().Set("Action",JsonValue.From(action)).Set("speed",JsonValue.From(speed)).Set("id",JsonValue.From(id)).ToString()); }
         public void N6Tally(ushort pgm,ushort pvw) { Execute((ushort)DeviceOperation.SetTally,JsonValue.Object().Set("pgm",JsonValue.From(pgm!=0?1:0)).Set("pvw",JsonValue.From(pvw!=0?1:0)).ToString()); }
         public void N6Reboot(ushort confirm) { Execute((ushort)DeviceOperation.Reboot,JsonValue.Object().Set("confirmed",JsonValue.From(confirm!=0)).ToString()); }
 
@@ -447,7 +447,7 @@ namespace PritaNor
             if (_bridge.Session != null) { PublishPresetNavigation(_bridge.Session.State); PublishDock(_bridge.Session.State); }
         }
         public void PreviousPresetPage() { SetPresetPage(_presetPage > 1 ? (ushort)(_presetPage - 1) : (ushort)1); }
-        public void NextPresetPage() { SetPresetPage(_presetPage < 65535 ? (ushort)(_presetPage + 1) : _presetPage); }
+        public void NextPresetPage() { SetPresetPage(_presetPage < ushort.MaxValue ? (ushort)(_presetPage + 1) : _presetPage); }
         public void PreviousPreset() { RecallAdjacentPreset(-1); }
         public void NextPreset() { RecallAdjacentPreset(1); }
         /// <summary>
@@ -730,7 +730,7 @@ namespace PritaNor
         {
             if (!ControlFamily(AdapterFamily.N50N60, (ushort)DeviceOperation.SetOutputAudio)) return;
             ushort[] values = { channel1, channel2, channel3, channel4, channel5, channel6, channel7, channel8 }; JsonValue mapping = JsonValue.Array();
-            for (int index = 0; index < values.Length; index++) mapping.ArrayValue.Add(JsonValue.Object().Set("output_channel", JsonValue.From(index+1)).Set("source_channel", JsonValue.From((int)values[index])));
+            for (int index = 0; index < values.Length; index++) mapping.ArrayValue.Add(JsonValue.Object().Set("output_channel", JsonValue.From(index+1)).Set("source_channel", JsonValue.From(values[index])));
             Execute((ushort)DeviceOperation.SetOutputAudio, JsonValue.Object().Set("hdmi_channels_mapping", mapping).ToString());
         }
 
@@ -749,8 +749,8 @@ namespace PritaNor
             // cached outputAudio state. Only entries 0 and 1 change; the other six are sent back
             // as read.
             JsonValue mapping=JsonValue.Parse(output.ToString());
-            mapping.ArrayValue[0].Set("source_channel", JsonValue.From((int)left));
-            mapping.ArrayValue[1].Set("source_channel", JsonValue.From((int)right));
+            mapping.ArrayValue[0].Set("source_channel", JsonValue.From(left));
+            mapping.ArrayValue[1].Set("source_channel", JsonValue.From(right));
             Execute((ushort)DeviceOperation.SetOutputAudio, JsonValue.Object().Set("line_out_channels_mapping", mapping).ToString());
         }
 
@@ -1180,7 +1180,7 @@ namespace PritaNor
         /// Steps by one, held within 1..65535. The upper bound is applied on the next publish.
         /// </summary>
         public void CubeStepPage(ushort next){CubeSetPage(next!=0?(ushort)Math.Min(ushort.MaxValue,_cubePage+1):(ushort)Math.Max(1,_cubePage-1));}
-        public void CubeSetLayout(ushort count){Execute((ushort)DeviceOperation.SetLayout,JsonValue.Object().Set("count",JsonValue.From((int)count)).ToString());}
+        public void CubeSetLayout(ushort count){Execute((ushort)DeviceOperation.SetLayout,JsonValue.Object().Set("count",JsonValue.From(count)).ToString());}
         public void CubeRefreshRecord(){Execute((ushort)DeviceOperation.RecordStatus,"{}");Execute((ushort)DeviceOperation.GetStorage,"{}");}
         public void CubeRecordAll(ushort start){Execute((ushort)(start!=0?DeviceOperation.StartAll:DeviceOperation.StopAll),"{}");}
         public void CubeRecordChannel(ushort channel,ushort start){CubeChannelCommand(start!=0?DeviceOperation.StartRecordChannel:DeviceOperation.StopRecordChannel,channel,JsonValue.Object());}
@@ -1215,7 +1215,7 @@ namespace PritaNor
             RecorderState r=s.Recorder;
             bool status=ready&&r.StatusValid,channels=ready&&r.ChannelsValid;
             // Mode reports 65535 when not ready or when the recorder mode is negative.
-            if(CubeRecordCallback!=null)CubeRecordCallback(Flag(status),Flag(status&&s.Record.Recording),Flag(status&&r.Saving),Flag(channels),channels?Word(r.ChannelCount):(ushort)0,ready&&r.Mode>=0?Word(r.Mode):(ushort)65535);
+            if(CubeRecordCallback!=null)CubeRecordCallback(Flag(status),Flag(status&&s.Record.Recording),Flag(status&&r.Saving),Flag(channels),channels?Word(r.ChannelCount):(ushort)0,ready&&r.Mode>=0?Word(r.Mode):ushort.MaxValue);
             if(CubeChannelCallback!=null)for(int index=0;index<9;index++)
             { JsonValue c=channels?CubeR1Adapter.Channel(r.Channels,index):JsonValue.Null();
                 CubeChannelCallback((ushort)(index+1),Flag(c.Kind!=JsonKind.Null),Flag(CubeR1Adapter.Bit(c.Get("isRecording"))),
@@ -1250,7 +1250,7 @@ namespace PritaNor
         /// Clamps to the ushort range and truncates fractions: -5 gives 0, 70000 gives 65535, 12.7
         /// gives 12.
         /// </summary>
-        static ushort Word(double value) { return value <= 0 ? (ushort)0 : value >= 65535 ? (ushort)65535 : (ushort)value; }
+        static ushort Word(double value) { return value <= 0 ? (ushort)0 : value >= ushort.MaxValue ? ushort.MaxValue : (ushort)value; }
         void Unsubscribe()
         {
             // Unhooks from the session last subscribed to, which may differ from _bridge.Session.
