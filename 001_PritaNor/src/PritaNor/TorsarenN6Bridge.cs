@@ -407,7 +407,7 @@ namespace PritaNor
             // that is present and does not start with "0x0".
             if (CanvasCallback != null) CanvasCallback(_canvasOutput, Word(outputCanvas.Get("layout_id").AsInt(0)), _canvasPosition, Safe(window.Get("stream_id").AsString("")), Safe(window.Get("stream_name").AsString("")), Safe(resolution), Flag(present), Flag(present && window.Get("status").AsInt(0) == 2 && resolution.Length > 0 && !resolution.StartsWith("0x0", StringComparison.Ordinal)));
             if (WindowCallback != null) for (int position = 0; position < 16; position++)
-            { JsonValue window2 = position < outputCanvas.Get("position").ArrayValue.Count ? outputCanvas.Get("position").ArrayValue[position] : JsonValue.Null(); WindowCallback((ushort)(position + 1), Word(window2.Get("id").AsInt(0)), Safe(window2.Get("stream_id").AsString("")), Safe(window2.Get("stream_name").AsString("")), Safe(window2.Get("resolution").AsString("")), Word(window2.Get("status").AsInt(0))); }
+            { JsonValue positionWindow = position < outputCanvas.Get("position").ArrayValue.Count ? outputCanvas.Get("position").ArrayValue[position] : JsonValue.Null(); WindowCallback((ushort)(position + 1), Word(positionWindow.Get("id").AsInt(0)), Safe(positionWindow.Get("stream_id").AsString("")), Safe(positionWindow.Get("stream_name").AsString("")), Safe(positionWindow.Get("resolution").AsString("")), Word(positionWindow.Get("status").AsInt(0))); }
         }
 
         // ----------------------------------------------------- N6 labelled adapter
@@ -685,11 +685,11 @@ namespace PritaNor
         {
             // N5N6 sessions set quality through the identity operation; others set target_bitrate
             // through the encoder operation.
-            bool n50 = _bridge.Session != null && _bridge.Session.State.Adapter == AdapterFamily.N5N6;
-            ushort operation = n50
+            bool n5n6 = _bridge.Session != null && _bridge.Session.State.Adapter == AdapterFamily.N5N6;
+            ushort operation = n5n6
                 ? (hx!=0?(ushort)DeviceOperation.SetHxIdentity:(ushort)DeviceOperation.SetHbIdentity)
                 : (hx!=0?(ushort)DeviceOperation.SetHxEncoder:(ushort)DeviceOperation.SetHbEncoder);
-            SetScalarControl(operation, n50 ? "quality" : "target_bitrate", value, false, false);
+            SetScalarControl(operation, n5n6 ? "quality" : "target_bitrate", value, false, false);
         }
 
         public void SetN60VideoField(ushort hx,string field,string value)
@@ -737,10 +737,10 @@ namespace PritaNor
         public void SetLineMapping(ushort left,ushort right)
         {
             if (!ControlFamily(AdapterFamily.N50N60, (ushort)DeviceOperation.SetOutputAudio)) return;
-            JsonValue output=_bridge.Session.State.Qsys.Get("outputAudio").Get("line_out_channels_mapping");
+            JsonValue cached=_bridge.Session.State.Qsys.Get("outputAudio").Get("line_out_channels_mapping");
             // The full eight-entry mapping must already be cached, because the whole array is
             // sent.
-            if(output.Kind!=JsonKind.Array || output.ArrayValue.Count!=8)
+            if(cached.Kind!=JsonKind.Array || cached.ArrayValue.Count!=8)
             {
                 ReportOperationFailure((ushort)DeviceOperation.SetOutputAudio, CanonicalError.InvalidParameter, "Refresh output audio before changing Line Out mapping.");
                 return;
@@ -748,7 +748,7 @@ namespace PritaNor
             // Re-parsing the serialized mapping gives a separate copy, so edits do not touch the
             // cached outputAudio state. Only entries 0 and 1 change; the other six are sent back
             // as read.
-            JsonValue mapping=JsonValue.Parse(output.ToString());
+            JsonValue mapping=JsonValue.Parse(cached.ToString());
             mapping.ArrayValue[0].Set("source_channel", JsonValue.From(left));
             mapping.ArrayValue[1].Set("source_channel", JsonValue.From(right));
             Execute((ushort)DeviceOperation.SetOutputAudio, JsonValue.Object().Set("line_out_channels_mapping", mapping).ToString());
@@ -921,8 +921,8 @@ namespace PritaNor
             JsonValue encoder=q.Get("net");
             if(field=="codec")
             {
-                string y=FirstTelemetry(encoder,"video_codec","codec","codec_name");
-                if(y.Length>0)return y;
+                string codec=FirstTelemetry(encoder,"video_codec","codec","codec_name");
+                if(codec.Length>0)return codec;
                 string mode=FirstTelemetry(encoder,"mode_version","mode");
                 return mode=="1"?"H.264":mode=="2"?"H.265":string.Empty;
             }
@@ -1098,16 +1098,16 @@ namespace PritaNor
             // may also be reported as separate width and height.
             if(!input)
             {
-                string splitOutput=FirstTelemetry(data,"resolution","actual_resolution");
-                if(splitOutput.Length>0) return splitOutput;
+                string outputResolution=FirstTelemetry(data,"resolution","actual_resolution");
+                if(outputResolution.Length>0) return outputResolution;
                 string width=FirstTelemetry(data,"xRes"),height=FirstTelemetry(data,"yRes");
                 return width.Length>0&&height.Length>0?width+"x"+height:string.Empty;
             }
             // Width and height must both be present, e.g. "1920" and "1080" give "1920x1080".
             // Otherwise a ready-made resolution string is used.
-            string x=FirstTelemetry(data,input?"src_xRes":"xRes","width","xRes");
-            string y=FirstTelemetry(data,input?"src_yRes":"yRes","height","yRes");
-            return x.Length>0&&y.Length>0?x+"x"+y:(input?FirstTelemetry(data,"input_resolution","src_resolution","resolution"):FirstTelemetry(data,"resolution","actual_resolution"));
+            string x=FirstTelemetry(data,"src_xRes","width","xRes");
+            string y=FirstTelemetry(data,"src_yRes","height","yRes");
+            return x.Length>0&&y.Length>0?x+"x"+y:FirstTelemetry(data,"input_resolution","src_resolution","resolution");
         }
         static string SuppressWithoutSignal(JsonValue input,string value)
         {
@@ -1205,8 +1205,8 @@ namespace PritaNor
         /// <summary>
         /// Channels 1-9 are sent as zero-based positions 0-8.
         /// </summary>
-        void CubeChannelCommand(DeviceOperation op,ushort channel,JsonValue args0)
-        { if(channel<1||channel>9){ReportOperationFailure((ushort)op,CanonicalError.InvalidParameter,"Choose channel 1-9.");return;}JsonValue args=args0.Set("position",JsonValue.From(channel-1));Execute((ushort)op,args.ToString()); }
+        void CubeChannelCommand(DeviceOperation op,ushort channel,JsonValue args)
+        { if(channel<1||channel>9){ReportOperationFailure((ushort)op,CanonicalError.InvalidParameter,"Choose channel 1-9.");return;}Execute((ushort)op,args.Set("position",JsonValue.From(channel-1)).ToString()); }
         void PublishRecorder(CanonicalState s)
         {
             // Recorder data is published only while Online with RecorderChannels support. Each
