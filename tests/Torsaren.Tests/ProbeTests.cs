@@ -20,8 +20,9 @@ public class ProbeTests
         try
         {
             using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
-            string health = "";
-            Rig.Wait(() => { try { health = http.GetStringAsync("/api/health").Result; return true; } catch (Exception) { return false; } });
+            // The probe prints its address once listening; a request during HttpListener.Start can crash the runtime's listener.
+            Assert.StartsWith("N6 shared-core validation host", probe.StandardOutput.ReadLine());
+            string health = await http.GetStringAsync("/api/health");
             string token = JsonValue.Parse(health).Get("csrf").AsString("");
             Assert.Contains("<select id=\"operation\">", await http.GetStringAsync("/"));
 

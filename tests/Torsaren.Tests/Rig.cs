@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using PritaNor;
+using Torsaren.Crestron.Core;
 using TorsarenDevice;
 using Xunit;
 
@@ -17,6 +18,9 @@ sealed class Rig : IDisposable
     public volatile int Revision;
     public readonly ConcurrentQueue<string> Data = new();
     readonly BlockingCollection<string> _operations = new();
+    /// <summary>A second module on the key; its handler runs after the bridge's, so it marks a state the bridge has fully published.</summary>
+    readonly TorsarenBridge _observer = new();
+    volatile bool _publishedOnline;
 
     public Rig(string model, string key = null)
     {
@@ -25,7 +29,10 @@ sealed class Rig : IDisposable
         Bridge.DeviceCallback = (model, host, firmware, hardware, serial, mode, revision) => { DeviceInfo = $"{model},{host},{firmware},{hardware},{serial},{mode}"; Revision = revision; };
         Bridge.OperationCallback = (operation, success, error, message) => _operations.Add($"{operation},{success},{error}");
         Bridge.DataCallback = (operation, json) => Data.Enqueue($"{operation}:{json}");
-        Bridge.Attach(key ?? Guid.NewGuid().ToString());
+        key ??= Guid.NewGuid().ToString();
+        Bridge.Attach(key);
+        _observer.Attach(key);
+        _observer.Session.StateChanged += state => _publishedOnline = state.Connection == ConnectionPhase.Online;
     }
 
     public string Endpoint => "127.0.0.1:" + Device.Port;
@@ -34,7 +41,7 @@ sealed class Rig : IDisposable
     {
         Bridge.Configure(Endpoint, user, user, "en", 0, 0, adapter);
         Bridge.Connect();
-        Wait(() => Connection.StartsWith("2,"));
+        Wait(() => _publishedOnline);
         return this;
     }
 
@@ -66,6 +73,7 @@ sealed class Rig : IDisposable
     public void Dispose()
     {
         Bridge.Dispose();
+        _observer.Dispose();
         Device.Dispose();
     }
 }
