@@ -121,6 +121,9 @@ public sealed class DeviceStandIn : IDisposable
         rows.OfType<JsonObject>().FirstOrDefault(r => r[key]?.ToJsonString().Trim('"') == value?.ToJsonString().Trim('"'))
         ?? throw new RefusedException($"No row with {key} {value?.ToJsonString()}.");
 
+    // The id a new row gets: one above the highest held, 1 for an empty list.
+    static int NextId(JsonArray rows) => rows.Select(p => (int?)p!["id"] ?? 0).DefaultIfEmpty(0).Max() + 1;
+
     static JsonObject Merge(JsonObject target, JsonObject values, params string[] skip)
     {
         foreach (var (key, value) in values)
@@ -142,7 +145,7 @@ public sealed class DeviceStandIn : IDisposable
                 var stream = Stream((string?)a["to"]!["stream_id"]);
                 var positions = Section("presets")["position"]!.AsArray();
                 int id = (int?)a["to"]!["pos_id"] ?? 0;
-                if (id == 0) { id = positions.Select(p => (int?)p!["id"] ?? 0).DefaultIfEmpty(0).Max() + 1; positions.Add(new JsonObject { ["id"] = id }); }
+                if (id == 0) { id = NextId(positions); positions.Add(new JsonObject { ["id"] = id }); }
                 return SetPosition(Section("presets"), id, (string?)stream["id"], (string?)stream["name"], (string?)stream["url"]);
             case "/api/preview/source/remove":
                 var list = Section("presets")["position"]!.AsArray();
@@ -239,7 +242,7 @@ public sealed class DeviceStandIn : IDisposable
         if (op == "RemovePreview") { previews.Remove(Row(previews, "id", a["preview_id"])); return previews; }
         if (op != "AddPreviewSource") return null;
         var source = Row(List("mvSources"), "id", a["stream_id"]);
-        int id = previews.Select(p => (int?)p!["id"] ?? 0).DefaultIfEmpty(0).Max() + 1;
+        int id = NextId(previews);
         previews.Add(new JsonObject { ["id"] = id, ["stream_id"] = source["id"]?.DeepClone(), ["stream_name"] = source["name"]?.DeepClone(), ["resolution"] = source["resolution"]?.DeepClone(), ["status"] = 2 });
         return previews;
     }
